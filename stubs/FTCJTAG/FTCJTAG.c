@@ -280,17 +280,6 @@ DWORD JTAG_Write(DWORD ftHandle, BOOL bInstructionTestData, DWORD dwNumBitsToWri
                  dwTapControllerState);
 }
 
-DWORD JTAG_Read(DWORD ftHandle, BOOL bInstructionTestData, DWORD dwNumBitsToRead, uint8_t *pReadDataBuffer,
-                DWORD *lpdwNumBytesReturned, DWORD dwTapControllerState)
-{
-    Channel *channel = FindOpenChannel(ftHandle);
-    *lpdwNumBytesReturned = 0;
-    if (channel == NULL)
-        return FTC_INVALID_HANDLE;
-    return Shift(channel, bInstructionTestData, dwNumBitsToRead, NULL, pReadDataBuffer,
-                 lpdwNumBytesReturned, dwTapControllerState);
-}
-
 DWORD JTAG_WriteRead(DWORD ftHandle, BOOL bInstructionTestData, DWORD dwNumBitsToWriteRead,
                      uint8_t *pWriteDataBuffer, DWORD dwNumBytesToWrite, uint8_t *pReadDataBuffer,
                      DWORD *lpdwNumBytesReturned, DWORD dwTapControllerState)
@@ -301,6 +290,13 @@ DWORD JTAG_WriteRead(DWORD ftHandle, BOOL bInstructionTestData, DWORD dwNumBitsT
         return FTC_INVALID_HANDLE;
     return Shift(channel, bInstructionTestData, dwNumBitsToWriteRead, pWriteDataBuffer, pReadDataBuffer,
                  lpdwNumBytesReturned, dwTapControllerState);
+}
+
+DWORD JTAG_Read(DWORD ftHandle, BOOL bInstructionTestData, DWORD dwNumBitsToRead, uint8_t *pReadDataBuffer,
+                DWORD *lpdwNumBytesReturned, DWORD dwTapControllerState)
+{
+    return JTAG_WriteRead(ftHandle, bInstructionTestData, dwNumBitsToRead, NULL, 0, pReadDataBuffer,
+                          lpdwNumBytesReturned, dwTapControllerState);
 }
 
 DWORD JTAG_SetGPIOs(DWORD ftHandle, BOOL bControlLowInputOutputPins, FTC_INPUT_OUTPUT_PINS *pLowInputOutputPinsData,
