@@ -15,8 +15,8 @@ namespace FtcDrivers.Example
         public static int Main(string[] args)
         {
             // The board's part: the stand-in board's two channels are plugged in.
-            FTDI.PlugIn("APS00001A", FtcJtagWrapper.APS_JTAG_SPI_DEVICE_NAME, 0x1011);
-            FTDI.PlugIn("APS00001B", FtcUsbWrapper.APS_USB_DEVICE_NAME, 0x1012);
+            FTDI.PlugIn("SN000001A", FtcJtagWrapper.APS_JTAG_SPI_DEVICE_NAME, 0x1011);
+            FTDI.PlugIn("SN000001B", FtcUsbWrapper.APS_USB_DEVICE_NAME, 0x1012);
 
             byte command;
             if (args.Length != 2 || !byte.TryParse(args[1], NumberStyles.HexNumber, null, out command))

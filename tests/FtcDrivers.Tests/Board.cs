@@ -11,9 +11,9 @@ namespace FtcDrivers.Tests
     [CollectionDefinition("Board")]
     public class Board : ICollectionFixture<Board>
     {
-        public const string UsbSerialNumber = "APSB0001";
+        public const string UsbSerialNumber = "SNB00001";
         public const uint UsbLocId = 0x2111;
-        public const string JtagSerialNumber = "APSA0001";
+        public const string JtagSerialNumber = "SNA00001";
         public const uint JtagLocId = 0x2112;
 
         public Board()

@@ -119,7 +119,7 @@ namespace FtcDrivers.Tests
             Assert.True(FtcUsbWrapper.FT_NET_WriteAPS(ftdi, new byte[] { 0xAA, 0x01 }));
             Assert.False(FtcUsbWrapper.FT_NET_WriteAPS(ftdi, new byte[] { 0xEE }));
             Exception ex = Assert.Throws<Exception>(() => FtcUsbWrapper.FT_NET_WriteAPS(ftdi, new byte[] { 0x42 }));
-            Assert.Equal("Intel® APS hardware problem.", ex.Message);
+            Assert.Equal(FtcUsbWrapper.APS_ACRONYM_PRODUCT_NAME + " hardware problem.", ex.Message);
             FtcUsbWrapper.FT_NET_Close(ftdi);
         }
 
