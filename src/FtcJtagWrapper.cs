@@ -663,9 +663,9 @@ namespace FtcDrivers.Wrappers
             DllVersion = null;
             try
             {
-                // The buffer is MAX_NUM_DLL_VERSION_CHARS bytes no matter what BufferSize is; the
-                // library is told BufferSize.
-                IntPtr DllVersionBuffer = Marshal.AllocHGlobal(MAX_NUM_DLL_VERSION_CHARS);
+                // Sized from BufferSize, which the library is told as well, so it cannot write a
+                // longer version than the buffer holds.
+                IntPtr DllVersionBuffer = Marshal.AllocHGlobal((int)BufferSize);
 
                 lock (_locker)
                 {
@@ -964,12 +964,16 @@ namespace FtcDrivers.Wrappers
             {
                 if (FpgaCodeUpdateWrapper.JtagStart())
                 {
-                    if (FpgaCodeUpdateWrapper.parseSVFFile(fpgaCodeFile))
-                        res = true;
-
-                    // Closes the device whether parsing succeeded or failed. A throw from
-                    // parseSVFFile skips this close.
-                    FpgaCodeUpdateWrapper.JtagClose();
+                    try
+                    {
+                        if (FpgaCodeUpdateWrapper.parseSVFFile(fpgaCodeFile))
+                            res = true;
+                    }
+                    finally
+                    {
+                        // Closes the device whether parsing succeeded, failed or threw.
+                        FpgaCodeUpdateWrapper.JtagClose();
+                    }
                 }
                 else
                 {
@@ -1026,7 +1030,13 @@ namespace FtcDrivers.Wrappers
                 if (!IsPrepared())
                     return false;
 
-                return SIR_TRST_idle();
+                if (SIR_TRST_idle())
+                    return true;
+
+                // A failed TAP reset closes the device again before UpdateFpgaCode reports it.
+                _lastError = "Device reset failed.";
+                JtagClose();
+                return false;
             }
 
             #region Public Methods
@@ -1048,8 +1058,8 @@ namespace FtcDrivers.Wrappers
             public static bool parseSVFFile(string fileName)
             {
                 int lines = 0;
-                FileStream fs = File.OpenRead(fileName);
-                StreamReader sr = new StreamReader(fs);
+                using FileStream fs = File.OpenRead(fileName);
+                using StreamReader sr = new StreamReader(fs);
                 while( !sr.EndOfStream )
                 {
                     lines++;
@@ -1169,7 +1179,13 @@ namespace FtcDrivers.Wrappers
                        // The name and location come from the matching loop pass, since the loop
                        // breaks as soon as it finds the device.
                        JTAG_OpenEx(DeviceName, LocationID, out _deviceHandle);
-                       JTAG_InitDevice(_deviceHandle, 0);
+                       if (JTAG_InitDevice(_deviceHandle, 0) != FTC_STATUS.FTC_SUCCESS)
+                       {
+                           _lastError = "Device could not be initialized.";
+                           JtagClose();
+                           _deviceHandle = null;
+                           return false;
+                       }
                        // Sets the output pins, including TRST high, before any JTAG shift in
                        // JtagStart.
                        GpioOutput(0);
@@ -1278,9 +1294,8 @@ namespace FtcDrivers.Wrappers
             {  // reset fpga first -> TRST
                 uint BitSize = 10;
 
-                // This goes through the hex parser, so it becomes 5 bytes of 0x11 rather than ten
-                // one-bits. Only the first 2 bytes (numBytes for 10 bits) are sent.
-                string TDI = "1111111111";
+                // Ten one-bits in SVF hex, since this goes through the hex parser: 0xFF, 0x03.
+                string TDI = "3FF";
                 _tapState = TAP_CONTROLLER_STATE.TEST_LOGIC_STATE;
 
                 //execute SIR on device

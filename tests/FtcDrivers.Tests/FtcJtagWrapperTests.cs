@@ -192,6 +192,8 @@ namespace FtcDrivers.Tests
                 + "SDR 16 TDI (5678) TDO (1234) MASK (FFF0);\nSDR 16 TDI (0000) TDO (5670);\n"
                 + "RUNTEST 1000 TCK;\nRUNTEST IDLE 100 TCK ENDSTATE IDLE;\n");
             Assert.True(UpdateFpgaCode(svf));
+            // The file was closed again, so it can be opened for writing alone.
+            File.Open(svf, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             File.Delete(svf);
         }
 
@@ -217,6 +219,16 @@ namespace FtcDrivers.Tests
             Exception ex = Assert.Throws<Exception>(() => UpdateFpgaCode(svf));
             Assert.Contains("being used by another process", ex.Message);
             JTAG_Close(board);
+            File.Delete(svf);
+        }
+
+        [Fact]
+        public void FpgaUpdateReleasesTheChannelAndFileWhenANumberIsMalformed()
+        {
+            string svf = WriteSvf("SIR 8x TDI (A5);\n");
+            Assert.Throws<FormatException>(() => UpdateFpgaCode(svf));
+            JTAG_Close(JTAG_OpenEx(APS_JTAG_SPI_DEVICE_NAME, Board.JtagLocId));
+            File.Open(svf, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             File.Delete(svf);
         }
     }
