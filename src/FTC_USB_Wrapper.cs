@@ -8,7 +8,7 @@ namespace FtcDrivers.Wrappers
 {
     public class FtcUsbWrapper
     {
-        private const int WAIT_UNTIL_PACKET_RECEVIED_DELAY = 100;
+        private const int WAIT_UNTIL_PACKET_RECEIVED_DELAY = 100;
         public const string APS_USB_DEVICE_NAME = "Intel(R)APS B";
         public const string APS_ACRONYM_PRODUCT_NAME = "Intel® APS";
         /// <summary>
@@ -143,17 +143,17 @@ namespace FtcDrivers.Wrappers
             return numOfDevices;
         }
 
-        public static void FT_NET_Read(NETDeviceHandle ftdiHabdle, out string dataBuff, uint numBytesToRead,
+        public static void FT_NET_Read(NETDeviceHandle ftdiHandle, out string dataBuff, uint numBytesToRead,
             ref uint numBytesRead)
         {
             lock (_locker)
             {
-                FTDI.FT_STATUS ftStatus = ftdiHabdle.FTDIDevice.Read(out dataBuff, numBytesToRead, ref numBytesRead);
+                FTDI.FT_STATUS ftStatus = ftdiHandle.FTDIDevice.Read(out dataBuff, numBytesToRead, ref numBytesRead);
                 ThrowExceptionIfNeeded(ftStatus);
             }
         }
 
-        public static void FT_NET_Read(NETDeviceHandle ftdiHabdle, out byte[] dataBuff, uint numBytesToRead,
+        public static void FT_NET_Read(NETDeviceHandle ftdiHandle, out byte[] dataBuff, uint numBytesToRead,
             ref uint numBytesRead)
         {
             // The buffer always has numBytesToRead bytes, even when fewer are read. Use
@@ -161,35 +161,35 @@ namespace FtcDrivers.Wrappers
             dataBuff = new byte[numBytesToRead];
             lock (_locker)
             {
-                FTDI.FT_STATUS ftStatus = ftdiHabdle.FTDIDevice.Read(dataBuff, numBytesToRead, ref numBytesRead);
+                FTDI.FT_STATUS ftStatus = ftdiHandle.FTDIDevice.Read(dataBuff, numBytesToRead, ref numBytesRead);
                 ThrowExceptionIfNeeded(ftStatus);
             }
         }
 
-        public static void FT_NET_ReadAPS(NETDeviceHandle ftdiHabdle, byte Command, out byte[] ReadBuffer)
+        public static void FT_NET_ReadAPS(NETDeviceHandle ftdiHandle, byte Command, out byte[] ReadBuffer)
         {
             // The device is reset before every command so the reply read afterwards comes only
             // from this command.
-            FT_NET_ResetDevice(ftdiHabdle.FTDIDevice);
+            FT_NET_ResetDevice(ftdiHandle.FTDIDevice);
             byte[] Buffer = new byte[1];
             uint BytesWritten = 0;
             Buffer[0] = Command;
-            FT_NET_Write(ftdiHabdle, Buffer, 1, ref BytesWritten);
+            FT_NET_Write(ftdiHandle, Buffer, 1, ref BytesWritten);
             // Wait 200ms as in LabView solution
             
-            WaitUntillPacketReceivedByFtdiChip(ftdiHabdle, WAIT_UNTIL_PACKET_RECEVIED_DELAY*2);
+            WaitUntilPacketReceivedByFtdiChip(ftdiHandle, WAIT_UNTIL_PACKET_RECEIVED_DELAY*2);
             
             // The read runs as soon as any byte is queued, so fewer than 3 bytes may have arrived.
             // BytesWritten is reused here to receive the read count.
-            FT_NET_Read(ftdiHabdle, out ReadBuffer, 3, ref BytesWritten);
+            FT_NET_Read(ftdiHandle, out ReadBuffer, 3, ref BytesWritten);
         }
 
-        public static void FT_NET_Write(NETDeviceHandle ftdiHabdle, string dataBuffer, int numBytesToWrite,
+        public static void FT_NET_Write(NETDeviceHandle ftdiHandle, string dataBuffer, int numBytesToWrite,
             ref uint numBytesWritten)
         {
             lock (_locker)
             {
-                FTDI.FT_STATUS ftStatus = ftdiHabdle.FTDIDevice.Write(dataBuffer, numBytesToWrite, ref numBytesWritten);
+                FTDI.FT_STATUS ftStatus = ftdiHandle.FTDIDevice.Write(dataBuffer, numBytesToWrite, ref numBytesWritten);
                 ThrowExceptionIfNeeded(ftStatus);
             }
         }
@@ -221,7 +221,7 @@ namespace FtcDrivers.Wrappers
 
             // Polls up to 100 times with a 1 ms sleep. Throws if nothing arrives, so a false
             // return always means the device sent 0xEE.
-            WaitUntillPacketReceivedByFtdiChip(ftdiHandle, WAIT_UNTIL_PACKET_RECEVIED_DELAY);
+            WaitUntilPacketReceivedByFtdiChip(ftdiHandle, WAIT_UNTIL_PACKET_RECEIVED_DELAY);
 
             byte[] ReadBuffer;
             FT_NET_Read(ftdiHandle, out ReadBuffer, 1, ref receivedBytes);
@@ -240,7 +240,7 @@ namespace FtcDrivers.Wrappers
             throw new Exception("Intel® APS hardware problem.");
         }
 
-        private static void WaitUntillPacketReceivedByFtdiChip(NETDeviceHandle ftdiHandle, uint intervals)
+        private static void WaitUntilPacketReceivedByFtdiChip(NETDeviceHandle ftdiHandle, uint intervals)
         {
 
             uint amountInRxQueue;
@@ -346,10 +346,9 @@ namespace FtcDrivers.Wrappers
         /// </summary>
         public static bool FT_NET_InitUSB(out NETDeviceHandle ftdi)
         {
-            string device_sn = APS_USB_DEVICE_NAME;
             try
             {
-                FT_NET_OpenDeviceByDescription(out ftdi, device_sn);
+                FT_NET_OpenDeviceByDescription(out ftdi, APS_USB_DEVICE_NAME);
             }
 
             catch (DllNotFoundException dll)
