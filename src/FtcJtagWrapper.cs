@@ -1229,36 +1229,36 @@ namespace FtcDrivers.Wrappers
                 byte[] arr = new byte[bytes];
 
                 int offset = 0;
-                discarded = 0; // bits discarded because hexString_[i] is not hex
+                discarded = 0; // characters of hexString that are not hex
                 // start from lower nibble
                 for (int i = 0; i < hexString.Length; i++)
                 {
                     // Reads from the end because the rightmost hex digit carries the lowest bits,
                     // and it must land in arr[0].
                     char ch = hexString[hexString.Length - i - 1];
-                    int idx;
+                    int nibble;
                     if (ch >= '0' && ch <= '9')
-                        idx = Convert.ToByte(ch) - Convert.ToByte('0');
+                        nibble = ch - '0';
                     else if (ch >= 'a' && ch <= 'f')
-                        idx = Convert.ToByte(ch) - Convert.ToByte('a') + MAX_NUM_DLL_VERSION_CHARS;
+                        nibble = ch - 'a' + 10;
                     else if (ch >= 'A' && ch <= 'F')
-                        idx = Convert.ToByte(ch) - Convert.ToByte('A') + MAX_NUM_DLL_VERSION_CHARS;
+                        nibble = ch - 'A' + 10;
                     else
                     {
                         // Any character that is not hex is still stored, as nibble 15 (all ones),
                         // so later characters keep their positions. The caller can see how many
                         // there were through discarded.
                         discarded++;
-                        idx = 15;
+                        nibble = 15;
                     }
 
-                    idx <<= offset;
+                    nibble <<= offset;
                     // Alternates between 0 and 4, so every second character goes into the high
                     // nibble of the same byte.
-                    offset = 4 - offset; // if offset = 4 then offset_ = 0
+                    offset = 4 - offset; // if offset = 4 then offset becomes 0
                     // This ORs into the byte rather than assigning, so the high nibble is added to
                     // the low nibble already stored at index i / 2.
-                    arr[i / 2] |= Convert.ToByte(idx);
+                    arr[i / 2] |= (byte)nibble;
                 }
                 return arr;
             }
