@@ -463,7 +463,7 @@ namespace FtcDrivers.Wrappers
                 IntPtr ReadDataBufferIntPtr = Marshal.AllocHGlobal(READ_DATA_BUFFER_SIZE);
                 lock (_locker)
                 {
-                    status = UintToFtcStatus(JTAG_WriteRead(ftHandle.GetValueOfDeviceHandlerAddress(), bInstructionOrData, NumBitsToWriteRead, WriteDataBufferIntPtr, numBytesToWrite, ReadDataBufferIntPtr, out lpNumBytesReturned, (uint)TapControllerState));
+                    status = UintToFtcStatus(JTAG_WriteRead_(ftHandle.GetValueOfDeviceHandlerAddress(), bInstructionOrData, NumBitsToWriteRead, WriteDataBufferIntPtr, numBytesToWrite, ReadDataBufferIntPtr, out lpNumBytesReturned, (uint)TapControllerState));
                 }
                 
                 // As in JTAG_Read, the result is the full 65536 bytes; lpNumBytesReturned tells
@@ -818,7 +818,7 @@ namespace FtcDrivers.Wrappers
             uint TapControllerState);
 
         [DllImport("FTCJTAG.dll", EntryPoint = "JTAG_WriteRead")]
-        private static extern uint JTAG_WriteRead(
+        private static extern uint JTAG_WriteRead_(
             uint ftHandle, 
             bool bInstructionTestData, 
             uint numBitsToWriteRead, 
