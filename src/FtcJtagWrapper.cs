@@ -167,7 +167,7 @@ namespace FtcDrivers.Wrappers
             {
                 // Sized from bufferSize, which the library is told as well, so it cannot write a
                 // longer name than the buffer holds.
-                deviceNameBuffer = Marshal.AllocHGlobal((int)(bufferSize));
+                deviceNameBuffer = Marshal.AllocHGlobal((int)bufferSize);
                 lock (_locker)
                 {
                     status = UintToFtcStatus(JTAG_GetDeviceNameLocID_(deviceNameIndex, deviceNameBuffer, bufferSize, out locationID));
@@ -515,7 +515,7 @@ namespace FtcDrivers.Wrappers
         /// The input and output direction masks are both kept at 1 where an output is expected.
         /// The output state masks the same pins ON by retaining a value of 1 and OFF by clearing to a 0.
         /// This example enables pins C0 to C3 as a binary output, sets outputs C0, C1, C2 and C3 to logic 0,
-        /// and maintains D0 to D3 as  binary inputs (which will send over data to FJtag_SetGPIOs).
+        /// and maintains D0 to D3 as  binary inputs (which will send over data to JTAG_SetGPIOs).
         /// The example would make the LEDs blink.
         /// /////// \code
         ///  FTC_STATUS status = FTC_SUCCESS;
@@ -912,7 +912,7 @@ namespace FtcDrivers.Wrappers
         /// </summary>
         private static void ThrowExceptionIfNeeded(FTC_STATUS status)
         {
-            if (status != 0)
+            if (status != FTC_STATUS.FTC_SUCCESS)
             {
                 _logger.Error("Error: " + status);
                 throw new Exception("Error: " + status);
