@@ -1137,14 +1137,14 @@ namespace FtcDrivers.Wrappers
             /// </summary>
             private static void SetPinsState()
             {
-                _pLowInputOutputPinsData.bPin1InputOutputState = false;
-                _pLowInputOutputPinsData.bPin2InputOutputState = false;
-                _pLowInputOutputPinsData.bPin3InputOutputState = false;
-                _pLowInputOutputPinsData.bPin4InputOutputState = false;
-                _pHighInputOutputPinsData.bPin1InputOutputState = true;
-                _pHighInputOutputPinsData.bPin2InputOutputState = true;
-                _pHighInputOutputPinsData.bPin3InputOutputState = true;
-                _pHighInputOutputPinsData.bPin4InputOutputState = true;
+                _pLowInputOutputPinsData.bPin1InputOutputState = INPUT;
+                _pLowInputOutputPinsData.bPin2InputOutputState = INPUT;
+                _pLowInputOutputPinsData.bPin3InputOutputState = INPUT;
+                _pLowInputOutputPinsData.bPin4InputOutputState = INPUT;
+                _pHighInputOutputPinsData.bPin1InputOutputState = OUTPUT;
+                _pHighInputOutputPinsData.bPin2InputOutputState = OUTPUT;
+                _pHighInputOutputPinsData.bPin3InputOutputState = OUTPUT;
+                _pHighInputOutputPinsData.bPin4InputOutputState = OUTPUT;
             }
 
             /// <summary>
