@@ -1077,15 +1077,15 @@ namespace FtcDrivers.Wrappers
                             // Removes the trailing ';' before splitting, so the last token carries
                             // no terminator. UInt32.Parse on a malformed count throws rather than
                             // returning false.
-                            string[] ptrs = curLine.Trim(new char[] { ' ', ';' }).Split();
+                            string[] tokens = curLine.Trim(new char[] { ' ', ';' }).Split();
 
                             // The first token decides whether the line is a command. An empty
                             // trimmed line gives an empty first token and is skipped.
-                            if (IsCommand(ptrs[0]))
+                            if (IsCommand(tokens[0]))
                             {
                                 // The first failing command ends the file with false. Commands
                                 // already sent to the device stay applied.
-                                if (!ParseCmd(ptrs))
+                                if (!ParseCmd(tokens))
                                     return false;
                             }
                         }
