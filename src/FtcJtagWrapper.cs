@@ -1270,9 +1270,7 @@ namespace FtcDrivers.Wrappers
                 _tapState = TAP_CONTROLLER_STATE.RUN_TEST_IDLE_STATE;
 
                 //execute SIR on device
-                int discard;
-
-                byte[] arr = ConvertHexToBytes(TDI, out discard);
+                byte[] arr = ConvertHexToBytes(TDI, out _);
                 // Rounds bits up to bytes; 8 bits give 1, 9 bits give 2. CheckWriteSizes rejects
                 // the write if the hex string produced fewer bytes than this.
                 uint numBytes = (BitSize + 7) >> 3;
@@ -1299,8 +1297,7 @@ namespace FtcDrivers.Wrappers
                 _tapState = TAP_CONTROLLER_STATE.TEST_LOGIC_STATE;
 
                 //execute SIR on device
-                int discard;
-                byte[] arr = ConvertHexToBytes(TDI, out discard);
+                byte[] arr = ConvertHexToBytes(TDI, out _);
                 // Rounds the bit count up to whole bytes, e.g. 10 bits give (10 + 7) >> 3 = 2
                 // bytes.
                 uint numBytes = (BitSize + 7) >> 3;
@@ -1333,18 +1330,16 @@ namespace FtcDrivers.Wrappers
 
 
                 //execute SDR on device
-                int discard;
                 // Computed first so the TDO and MASK lengths can be checked against it.
                 uint numBytes = (BitSize + 7) >> 3;
-                byte[] arr = ConvertHexToBytes(TDI, out discard);
+                byte[] arr = ConvertHexToBytes(TDI, out _);
 
                 if (TDO != null)
                 {
-                    uint OutLen;
                     byte[] OutData;
 
-                    byte[] tdo_arr = ConvertHexToBytes(TDO, out discard); 
-                    byte[] mask_arr = ConvertHexToBytes(MASK, out discard);
+                    byte[] tdo_arr = ConvertHexToBytes(TDO, out _); 
+                    byte[] mask_arr = ConvertHexToBytes(MASK, out _);
 
                     // The compare loop indexes tdo_arr and mask_arr up to numBytes. Strings
                     // shorter than BitSize would run past them, so they return false first.
@@ -1352,7 +1347,7 @@ namespace FtcDrivers.Wrappers
                         return false;
 
                     FTC_STATUS err = JTAG_WriteRead(_deviceHandle, Register.TESTDATA, BitSize,
-                                                    ref arr, numBytes, out OutData, out OutLen, _tapState);
+                                                    ref arr, numBytes, out OutData, out _, _tapState);
 
                     if (err != FTC_STATUS.FTC_SUCCESS) return false;
                     // Only the first numBytes bytes are compared. The rest of the 65536-byte read
